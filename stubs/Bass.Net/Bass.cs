@@ -30,7 +30,7 @@ namespace Un4seen.Bass
     {
         private const int FftSize = 8192;
 
-        private class Stream
+        private class Channel
         {
             public float[] Mono;
             public int Rate, Channels;
@@ -39,7 +39,7 @@ namespace Un4seen.Bass
             public long Frame => Math.Min(Mono.Length, (long)(Clock.Elapsed.TotalSeconds * Rate));
         }
 
-        private static readonly Dictionary<int, Stream> streams = new Dictionary<int, Stream>();
+        private static readonly Dictionary<int, Channel> streams = new Dictionary<int, Channel>();
         private static int lastHandle;
 
         public static bool BASS_Init(int device, int freq, int flags, IntPtr win)
@@ -50,7 +50,7 @@ namespace Un4seen.Bass
 
         public static bool BASS_Stop()
         {
-            foreach (Stream s in streams.Values)
+            foreach (Channel s in streams.Values)
                 s.Clock.Stop();
             return true;
         }
@@ -64,7 +64,7 @@ namespace Un4seen.Bass
         /// <summary>Decodes the whole MP3; returns 0 when it is missing or can't be decoded.</summary>
         public static int BASS_StreamCreateFile(string file, long offset, long length, int flags)
         {
-            var s = new Stream();
+            var s = new Channel();
             var mono = new List<float>();
             try
             {
@@ -104,7 +104,7 @@ namespace Un4seen.Bass
 
         public static bool BASS_ChannelPlay(int handle, bool restart)
         {
-            if (!streams.TryGetValue(handle, out Stream s))
+            if (!streams.TryGetValue(handle, out Channel s))
                 return false;
             if (restart)
                 s.Clock.Restart();
@@ -115,7 +115,7 @@ namespace Un4seen.Bass
 
         public static bool BASS_ChannelStop(int handle)
         {
-            if (!streams.TryGetValue(handle, out Stream s))
+            if (!streams.TryGetValue(handle, out Channel s))
                 return false;
             s.Clock.Stop();
             return true;
@@ -124,19 +124,19 @@ namespace Un4seen.Bass
         /// <summary>Bytes played so far, as 16-bit samples times channels; -1 for a bad handle.</summary>
         public static long BASS_ChannelGetPosition(int handle)
         {
-            return streams.TryGetValue(handle, out Stream s) ? s.Frame * s.Channels * 2 : -1;
+            return streams.TryGetValue(handle, out Channel s) ? s.Frame * s.Channels * 2 : -1;
         }
 
         public static long BASS_ChannelGetLength(int handle)
         {
-            return streams.TryGetValue(handle, out Stream s) ? (long)s.Mono.Length * s.Channels * 2 : -1;
+            return streams.TryGetValue(handle, out Channel s) ? (long)s.Mono.Length * s.Channels * 2 : -1;
         }
 
         /// <summary>With BASS_DATA_FFT8192, writes the magnitudes of the first 4096 bins of the
         /// Hann-windowed 8192 samples at the current position; a full-scale sine gives about 1.</summary>
         public static int BASS_ChannelGetData(int handle, float[] buffer, int length)
         {
-            if (!streams.TryGetValue(handle, out Stream s) || length != (int)BASSData.BASS_DATA_FFT8192)
+            if (!streams.TryGetValue(handle, out Channel s) || length != (int)BASSData.BASS_DATA_FFT8192)
                 return -1;
             double[] window = Window.Hann(FftSize);
             var data = new Complex[FftSize];
