@@ -30,7 +30,7 @@ namespace PelnoLix
         /// </summary>
         short ttime = 300;
         string strMp3Name = "Random - Hux flux deluxe.mp3";
-        float rla;
+        float meter;
         float[] fft = new float[2048];
         float[] fft_2 = new float[2048];
         float maxfft, del_maxfft;
@@ -190,28 +190,28 @@ namespace PelnoLix
                 fft_2[i] += -(fft_2[i] / 30);
             }
 
-            rla = 0;
+            meter = 0;
             // The left edge meter sums the lower 128 bins and the right edge meter the upper 128.
             for (short i = 0; i < 128; i++)
             {
-                rla += fft[i] / 24;
+                meter += fft[i] / 24;
             }
 
             sb.Draw(px, new Vector2(0, 0f), null, Color.Red * 0.75f,
-              0f, Vector2.Zero, new Vector2(12f, 1f + rla), SpriteEffects.None, 0f);
-            sb.Draw(px, new Vector2(0, 0f + rla + 3), null, Color.Purple,
+              0f, Vector2.Zero, new Vector2(12f, 1f + meter), SpriteEffects.None, 0f);
+            sb.Draw(px, new Vector2(0, 0f + meter + 3), null, Color.Purple,
               0f, Vector2.Zero, new Vector2(12f, 10f), SpriteEffects.None, 0f);
 
-            rla = 0;
+            meter = 0;
             for (short i = 128; i < 256; i++)
             {
-                rla += fft[i] / 24;
+                meter += fft[i] / 24;
             }
 
 
             sb.Draw(px, new Vector2(800 - 14, 0f), null, Color.Red * 0.75f,
-              0f, Vector2.Zero, new Vector2(12f, 1f + rla), SpriteEffects.None, 0f);
-            sb.Draw(px, new Vector2(800 - 14, 0f + rla + 3), null, Color.Purple,
+              0f, Vector2.Zero, new Vector2(12f, 1f + meter), SpriteEffects.None, 0f);
+            sb.Draw(px, new Vector2(800 - 14, 0f + meter + 3), null, Color.Purple,
               0f, Vector2.Zero, new Vector2(12f, 10f), SpriteEffects.None, 0f);
 
            
