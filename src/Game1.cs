@@ -218,13 +218,13 @@ namespace PelnoLix
             // Multiplying before dividing keeps the byte positions from truncating to 0; the
             // result runs from 0 to 800.
             float poss = Bass.BASS_ChannelGetPosition(intSongStream) * 800 / Bass.BASS_ChannelGetLength(intSongStream);
-            byte se = (byte)(Bass.BASS_ChannelGetPosition(intSongStream) * 100 / Bass.BASS_ChannelGetLength(intSongStream));
+            byte percent = (byte)(Bass.BASS_ChannelGetPosition(intSongStream) * 100 / Bass.BASS_ChannelGetLength(intSongStream));
 
 
             // The label stops at x 760 so the percentage stays on screen.
-            sb.DrawString(f,se + "%",new Vector2(poss > 760 ? 760 : poss, 580),Color.Cyan);
+            sb.DrawString(f,percent + "%",new Vector2(poss > 760 ? 760 : poss, 580),Color.Cyan);
             // The bar colour shifts from yellow at 0% to magenta at 100%.
-            sb.Draw(px, new Vector2(0f, 595f), null, new Color(1f, 1f - (se * 0.01f), se * 0.01f),
+            sb.Draw(px, new Vector2(0f, 595f), null, new Color(1f, 1f - (percent * 0.01f), percent * 0.01f),
                             0f, Vector2.Zero, new Vector2(poss, 5f), SpriteEffects.None, 0f);
 
             sb.DrawString(f, strMp3Name, new Vector2(5, 566), Color.Yellow);
