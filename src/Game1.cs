@@ -32,7 +32,7 @@ namespace PelnoLix
         string strMp3Name = "Random - Hux flux deluxe.mp3";
         float meter;
         float[] fft = new float[2048];
-        float[] fft_2 = new float[2048];
+        float[] peaks = new float[2048];
         float maxfft, del_maxfft;
 
         private class PoleCube 
@@ -173,21 +173,21 @@ namespace PelnoLix
             for (short i = 0; i < 256; i++)
             {
                 // The peak sits 1 px above the bar whenever the bar overtakes it.
-                if (fft_2[i] < fft[i])
-                    fft_2[i] = fft[i] + 1;
+                if (peaks[i] < fft[i])
+                    peaks[i] = fft[i] + 1;
               
 
                 sb.Draw(px, new Vector2(15 + i * 3, 0), null, new Color(new Vector3(i * 0.005f, 0.5f, 0.3f)),
-                                0f, Vector2.Zero, new Vector2(2.5f, fft_2[i] + 5), SpriteEffects.None, 0f);
+                                0f, Vector2.Zero, new Vector2(2.5f, peaks[i] + 5), SpriteEffects.None, 0f);
                 sb.Draw(px, new Vector2(15 + i * 3, 0), null, new Color(new Vector3(0.3f, 0f, 0.3f)),
                                0f, Vector2.Zero, new Vector2(2.5f, 1f + fft[i]), SpriteEffects.None, 0f);
 
-                sb.Draw(px, new Vector2(15 + i * 3 - 2, 0f + fft_2[i] - 2), null, new Color(new Vector3(i * 0.005f, 0.5f, 0.3f)) * 0.5f,
+                sb.Draw(px, new Vector2(15 + i * 3 - 2, 0f + peaks[i] - 2), null, new Color(new Vector3(i * 0.005f, 0.5f, 0.3f)) * 0.5f,
                                              0f, Vector2.Zero, new Vector2(6.5f, 10f), SpriteEffects.None, 0f);
 
                 // Each peak falls by a thirtieth of its height per frame, so it drifts down
                 // smoothly.
-                fft_2[i] += -(fft_2[i] / 30);
+                peaks[i] += -(peaks[i] / 30);
             }
 
             meter = 0;
